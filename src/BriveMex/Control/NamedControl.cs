@@ -1,0 +1,12 @@
+namespace BriveMex.Control
+{
+    /// <summary>
+    /// Adds nothing to ControlBase and is addressed only by ControlName.
+    /// </summary>
+    public class NamedControl: ControlBase
+    {
+        public NamedControl()
+        {
+        }
+    }
+}
