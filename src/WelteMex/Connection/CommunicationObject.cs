@@ -115,7 +115,7 @@ internal class CommunicationObject : IDisposable
     /// Sets a numeric value, with a ramp only when a component is named; the named-control path
     /// sends no ramp.
     /// </summary>
-    public async Task<ControlResponse> SetResponse(string componentName, string controlName, double value, double ramp)
+    public async Task<ControlResponse> SetResponse(string componentName, string controlName, double value, double ramp = 0)
     {
         CommandIssuedTime = DateTime.Now;
         if (!string.IsNullOrEmpty(componentName))
