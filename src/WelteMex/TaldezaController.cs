@@ -67,6 +67,7 @@ namespace WelteMex
             ActiveConnections = new List<ICommunication>();
 
             Aggregator = new Models.EventAggregator();
+            SendDataToActiveCore += (sender, message) => Aggregator.Publish(new Models.InterCoreCommunication(message));
 
             // Several cores are given as one '|'-separated string, for example "a|b", which yields
             // two connections.

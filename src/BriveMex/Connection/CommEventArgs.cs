@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Extensions.Logging;
 using WelteMex.Connection;
 
 namespace BriveMex.Connection

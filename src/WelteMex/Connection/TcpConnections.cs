@@ -12,8 +12,6 @@ using System.Threading.Tasks.Dataflow;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PHS.Networking.Enums;
-using PHS.Networking.Events;
-using PHS.Networking.Services;
 using WelteMex.ChangeGroup;
 using WelteMex.Error_Codes;
 using Serilog;
@@ -23,6 +21,8 @@ using Tcp.NET.Client.Models;
 using JToken = Newtonsoft.Json.Linq.JToken;
 using WelteMex.Helpers;
 using WelteMex.JRPC;
+using WelteMex.Methods;
+using WelteMex.Models;
 using Timer = System.Timers.Timer;
 
 // ReSharper disable InconsistentNaming
@@ -30,40 +30,59 @@ using Timer = System.Timers.Timer;
 
 namespace WelteMex.Connection;
 
-[Obsolete("Mark Obsolete to help transition", true)]
-internal class TcpConnection
+/// <summary>
+/// One connection to one core. Sends the commands the controller hands to the aggregator while
+/// active, and raises CoreEvent and ConnectionEvent with itself as sender.
+/// </summary>
+internal class TcpConnections : Interfaces.ICommunication
 {
-    private static readonly ILogger _logger = Log.ForContext(typeof(TcpConnection));
-    public static string Username { get; set; }
-    public static string Pass { get; set; }
-    public static bool Disposing { get; set; } = false;
+    private static readonly ILogger _logger = Log.ForContext(typeof(TcpConnections));
+    public string Username { get; set; }
+    public string Password { get; set; }
+    public bool Disposing { get; set; } = false;
+    public bool IsActive { get; set; }
+    public bool Connected { get; set; }
 
     // From the Control Config
-    public static string IpAddress { get; set; }
-    public static int Port { get; set; }
-    public static event EventHandler<CommEventArgs> CoreEvent = (sender, e) => { };
+    public string IpAddress { get; set; }
+    public int Port { get; set; } = 1710;
+    public event EventHandler<CommEventArgs> CoreEvent = (sender, e) => { };
 
-    public static event EventHandler<GenericEventArgs> ConnectionEvent = (sender, e) => { };
+    public event EventHandler<GenericEventArgs> ConnectionEvent = (sender, e) => { };
 
-    private static int NoOpCount { get; set; }
+    public int NoOpCount { get; set; }
 
-    private static ITcpNETClient Client { get; set; }
+    public ITcpNETClient Client { get; set; }
 
     // Client
-    private static ConcurrentDictionary<string, TcpCommand> Commands { get; set; }
+    public ConcurrentDictionary<string, TcpCommand> Commands { get; set; }
 
-    private static DateTime CommandCheckTimeStamp { get; set; }
-    public static TimeSpan ReconnectDelay = TimeSpan.FromSeconds(65);
-    private static System.Timers.Timer NoOpTimer { get; set; }
-    private static string JsonBuffer { get; set; }
+    public DateTime CommandCheckTimeStamp { get; set; }
+    public TimeSpan ReconnectDelay { get; set; } = TimeSpan.FromSeconds(65);
+    public System.Timers.Timer NoOpTimer { get; set; }
+    private string JsonBuffer { get; set; }
+    private CancellationTokenSource _reconnectLoop;
 
-    public static void Configure()
+    public TcpConnections(string ipAddress, TaldezaController core, Interfaces.IEventAggregator aggregator)
+    {
+        IpAddress = ipAddress;
+        aggregator.Subscribe<InterCoreCommunication>(OnInterCoreCommunication);
+        core.RegenerateChangeGroups += (sender, e) => RegenerateChangeGroup();
+    }
+
+    private void OnInterCoreCommunication(InterCoreCommunication message)
+    {
+        if (IsActive) SendData(message.Command.Id, message.Command.Response, message.Command.Data);
+    }
+
+    public Task Configure()
     {
         Commands = new ConcurrentDictionary<string, TcpCommand>();
         CreateClient();
+        return Task.CompletedTask;
     }
 
-    private static void CreateClient()
+    private void CreateClient()
     {
         Client = new TcpNETClient(
             new ParamsTcpClient(
@@ -87,21 +106,25 @@ internal class TcpConnection
         Client.ErrorEvent += ClientOnConnectionError;
     }
 
-    public static void Connect()
+    public Task Connect()
     {
-        var cancelTokenSource = new CancellationTokenSource();
+        Disposing = false;
+        _reconnectLoop?.Cancel();
+        var cancelTokenSource = _reconnectLoop = new CancellationTokenSource();
         ITargetBlock<DateTimeOffset> neverEndingTask = CreateNeverEndingTask(
             async now =>
             {
                 await CheckReconnect();
             }, cancelTokenSource.Token);
         neverEndingTask.Post(DateTimeOffset.Now);
+        return Task.CompletedTask;
     }
 
-    private static async Task CheckReconnect()
+    private async Task CheckReconnect()
     {
         try
         {
+            if (Disposing) return;
             _logger.Debug("[{IpAddress}:{Port}] Checking TALDEZA Status", IpAddress, Port);
             if (Client is {Connection.TcpClient.Connected: true, IsRunning : true}) return;
         }
@@ -113,7 +136,7 @@ internal class TcpConnection
         await BeginReconnectCheck();
     }
 
-    private static async Task BeginReconnectCheck()
+    private async Task BeginReconnectCheck()
     {
         try
         {
@@ -126,11 +149,11 @@ internal class TcpConnection
         }
     }
 
-    public static void Disconnect()
+    public Task Disconnect()
     {
-        Client.DisconnectAsync();
+        return Client.DisconnectAsync();
     }
-    public static async Task DisconnectAsync()
+    public async Task DisconnectAsync()
     {
         try
         {
@@ -142,13 +165,13 @@ internal class TcpConnection
         }
     }
 
-    private static void CleanupCommandQueue()
+    private void CleanupCommandQueue()
     {
         NoOpCount = 0;
         Commands.Clear();
     }
 
-    public static void SendData(string id, Action<string> response, string data)
+    public Task SendData(string id, Action<string> response, string data)
     {
         try
         {
@@ -185,19 +208,18 @@ internal class TcpConnection
         {
             _logger.Error(e, "Error Sending Data");
         }
+        return Task.CompletedTask;
     }
 
-    public static void Dispose()
+    public void Dispose()
     {
+        Disposing = true;
+        _reconnectLoop?.Cancel();
+        NoOpTimer?.Stop();
         Client.Dispose();
     }
 
-    public static int GetNoOpCount()
-    {
-        return NoOpCount;
-    }
-
-    private static void SendData(byte[] data)
+    private void SendData(byte[] data)
     {
         try
         {
@@ -209,15 +231,16 @@ internal class TcpConnection
         }
     }
 
-    private static void ClientOnConnectionError(object sender, TcpErrorClientEventArgs args)
+    private void ClientOnConnectionError(object sender, TcpErrorClientEventArgs args)
     {
         _logger.Error(args.Exception, "Error Connecting to Client, recreating client");
         NoOpTimer?.Stop();
+        IsActive = Connected = false;
         CreateClient();
-        ConnectionEvent(null, new GenericEventArgs(0, 0, string.Empty, 0, 0));
+        ConnectionEvent(this, new GenericEventArgs(0, 0, string.Empty, 0, 0));
     }
 
-    private static void ClientOnReceivedData(object sender, TcpMessageClientEventArgs args)
+    private void ClientOnReceivedData(object sender, TcpMessageClientEventArgs args)
     {
         // If nothing in_function the packet skip
         if (args.MessageEventType != MessageEventType.Receive) return;
@@ -228,7 +251,7 @@ internal class TcpConnection
         Task.Run(async () => await JsonParse(data));
     }
     
-    private static void ClientOnConnected(object sender, TcpConnectionClientEventArgs args)
+    private void ClientOnConnected(object sender, TcpConnectionClientEventArgs args)
     {
         try
         {
@@ -237,7 +260,8 @@ internal class TcpConnection
                 // On Disconnect
                 _logger.Information("TALDEZA Disconnected");
                 NoOpTimer?.Stop();
-                ConnectionEvent(null, new GenericEventArgs(0, 0, string.Empty, 0, 0));
+                IsActive = Connected = false;
+                ConnectionEvent(this, new GenericEventArgs(0, 0, string.Empty, 0, 0));
             }
             else
             {
@@ -253,7 +277,8 @@ internal class TcpConnection
 
                 NoOpTimer.Start();
 
-                ConnectionEvent(null, new GenericEventArgs(0, 0, string.Empty, 0, 1));
+                IsActive = Connected = true;
+                ConnectionEvent(this, new GenericEventArgs(0, 0, string.Empty, 0, 1));
             }
         }
         catch (Exception e)
@@ -262,7 +287,7 @@ internal class TcpConnection
         }
     }
 
-    public static void RegenerateChangeGroup()
+    public void RegenerateChangeGroup()
     {
         foreach (var changeGroup in ChangeGroupManager.ChangeGroups.Values.Where(cg => cg.GetActiveControlsCount() > 0))
         {
@@ -271,7 +296,7 @@ internal class TcpConnection
         }
     }
 
-    private static async Task JsonParse(string json)
+    private async Task JsonParse(string json)
     {
         // Split Messages multiple messages
         var multiple = json.Replace(@"}{", @"}|{").Split('|');
@@ -310,7 +335,7 @@ internal class TcpConnection
                 {
                     case "EngineStatus":
                     case "ChangeGroup.Poll":
-                        CoreEvent(null, new CommEventArgs(data));
+                        CoreEvent(this, new CommEventArgs(data));
                         break;
                     default:
                         _logger.Error("TCPConnection Received Data with No Handler {Data}", data);
@@ -332,24 +357,24 @@ internal class TcpConnection
         }
     }
 
-    private static void NoOpEventUserCallBack(object sender, System.Timers.ElapsedEventArgs e)
+    private void NoOpEventUserCallBack(object sender, System.Timers.ElapsedEventArgs e)
     {
         NoOp();
     }
 
-    private static void NoOp()
+    private void NoOp()
     {
         if (Client == null || !Client.IsRunning) return;
         var id = JrpcHelpers.NewId();
         SendData(id, NooPIncCount, JrpcHelpers.GetRequestString(id, "NoOp", new QSysCoreNoOp()));
     }
 
-    private static void NooPIncCount(string data)
+    private void NooPIncCount(string data)
     {
         NoOpCount++;
     }
 
-    private static ITargetBlock<DateTimeOffset> CreateNeverEndingTask(Action<DateTimeOffset> action, CancellationToken cancellationToken)
+    private ITargetBlock<DateTimeOffset> CreateNeverEndingTask(Action<DateTimeOffset> action, CancellationToken cancellationToken)
     {
         if (action == null)
             throw new ArgumentNullException(nameof(action));
