@@ -443,7 +443,7 @@ namespace WelteMex
                             break;
                         
                         case "custom_controls":
-                        // This one check on ToggleControls guards all four registrations below.
+                        // This one check on ToggleControls guards all five registrations below.
                         if (ToggleControls.ComponentNames.ContainsKey(sName.ToLower()))
                             break;
                         ToggleControls.Core = this;
@@ -457,6 +457,9 @@ namespace WelteMex
                         
                         CustomToggleControls.Core = this;
                         CustomToggleControls.ComponentNames.Add(sName.ToLower(), comp.Name);
+
+                        CustomTriggerControls.Core = this;
+                        CustomTriggerControls.ComponentNames.Add(sName.ToLower(), comp.Name);
                         break;
                         
                         case "gain":
