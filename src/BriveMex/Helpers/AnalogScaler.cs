@@ -28,7 +28,7 @@ namespace BriveMex.Helpers
             if (currentValue >= InMaxValue) return OutMaxValue;
             int x = currentValue - InMinValue;
             int y = InMaxValue - InMinValue;
-            int z = OutMaxValue - OutMinValue;
+            int z = Math.Abs(OutMaxValue - OutMinValue);
             // With input 0..100 and output 0..65535, 50 gives 32767.5, which Convert.ToInt32
             // rounds to even: 32768.
             int result = Convert.ToInt32(((double)x / y) * z);
