@@ -144,7 +144,7 @@ namespace WelteMex
         {
             var id = JrpcHelpers.NewId();
             // CoreStatusResponse receives the reply and stores DesignName and DesignCode from it.
-            SendDataToActiveCore?.Invoke(this, new Models.SendDataMessage(id, CoreStatusResponse, JrpcHelpers.GetRequestString(Guid.NewGuid().ToString(),"StatusGet", new { })));
+            SendDataToActiveCore?.Invoke(this, new Models.SendDataMessage(id, CoreStatusResponse, JrpcHelpers.GetRequestString(id,"StatusGet", new { })));
         }
 
         /// <summary>
