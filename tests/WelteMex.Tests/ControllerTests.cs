@@ -254,4 +254,18 @@ public class ControllerTests
         Assert.Equal(-3, changes[0].Value);
         Assert.Null(changes[1].Component);
     }
+
+    [Fact]
+    public async Task A_change_group_is_registered_again_in_batches_of_140_controls()
+    {
+        var group = new ChangeGroupControl(_fixture.Generated);
+        var controls = Enumerable.Range(0, 141).Select(i => new ChangeGroupControlsName { Name = i % 2 == 0 ? "gain" : "mute" }).ToList();
+        var adds = _fixture.Core.RequestCount("ChangeGroup.AddComponentControl");
+        await group.AddComponentGroup("Main Gain", controls);
+        await Wait.Until(() => _fixture.Core.RequestCount("ChangeGroup.AddComponentControl") == adds + 1, "the add");
+
+        await group.RegenerateChangeGroup();
+
+        await Wait.Until(() => _fixture.Core.RequestCount("ChangeGroup.AddComponentControl") == adds + 3, "two batches");
+    }
 }
