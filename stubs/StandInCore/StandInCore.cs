@@ -71,7 +71,6 @@ public sealed class StandInCore : IDisposable
     public void Start()
     {
         _listener = new TcpListener(_address, Port);
-        _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         _listener.Start();
         var listener = _listener;
         _ = Task.Run(() => AcceptAsync(listener));

@@ -157,11 +157,13 @@ public class ControllerTests
         EventHandler<EventArgs> onLost = (sender, e) => lost.TrySetResult();
         EventHandler<EventArgs> onRestored = (sender, e) => restored.TrySetResult();
         var controller = _fixture.Generated;
+        var stopped = false;
         controller.ConnectionLost += onLost;
         try
         {
             GainControls.SubscribeToChanges("Main Gain");
             _fixture.Core.Stop();
+            stopped = true;
             await lost.Task.WaitAsync(Wait.Bound);
             await Wait.Until(() => _fixture.Cached.GetConnectedCores() + controller.GetConnectedCores() == 0, "both controllers lost");
             Assert.False(controller.Connected);
@@ -173,6 +175,7 @@ public class ControllerTests
 
             controller.ConnectionRestored += onRestored;
             _fixture.Core.Start();
+            stopped = false;
             await restored.Task.WaitAsync(Wait.Bound);
             await Wait.Until(() => _fixture.Cached.GetConnectedCores() + controller.GetConnectedCores() == 2, "both controllers back");
             Assert.True(controller.Connected);
@@ -185,7 +188,7 @@ public class ControllerTests
         {
             controller.ConnectionLost -= onLost;
             controller.ConnectionRestored -= onRestored;
-            _fixture.Core.Start();
+            if (stopped) _fixture.Core.Start();
         }
     }
 
