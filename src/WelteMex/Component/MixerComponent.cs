@@ -86,7 +86,7 @@ namespace WelteMex.Component
 
         public int GetContrlGainScaledStatus(string control)
         {
-            AnalogScaler gainScaler = new AnalogScaler(minInputValue: 0, maxInputValue: 65535, minOutputValue: -100, maxOutputValue: 10);
+            AnalogScaler gainScaler = new AnalogScaler(outMin: 0, outMax: 65535, inMin: -100, inMax: 10);
             
 
             return gainScaler.GetScale(Convert.ToInt32(this.Controls[control]));
@@ -132,7 +132,7 @@ namespace WelteMex.Component
         {
             if (output <= this.MaxOutputs)
             {
-                AnalogScaler gainScaler = new AnalogScaler(minInputValue: 0, maxInputValue: 100, minOutputValue: -100, maxOutputValue: 10);
+                AnalogScaler gainScaler = new AnalogScaler(outMin: 0, outMax: 100, inMin: -100, inMax: 10);
                 return gainScaler.GetScale(Convert.ToInt32(this.Controls[$"output.{output}.gain"]));
                 
             }
@@ -168,7 +168,7 @@ namespace WelteMex.Component
 
         public void SetInputGainPercentage(int input, int value, double ramp)
         {
-            AnalogScaler gainScaler = new AnalogScaler(minInputValue: -100, maxInputValue: 10, minOutputValue: 0, maxOutputValue: 100);
+            AnalogScaler gainScaler = new AnalogScaler(outMin: -100, outMax: 10, inMin: 0, inMax: 100);
 
             this.Set($"input.{input}.gain", gainScaler.GetScale( value), ramp);
         }
@@ -186,7 +186,7 @@ namespace WelteMex.Component
 
         public void SetInputOutputGainPercentage(int input, int output, int value, double ramp)
         {
-            AnalogScaler gainScaler = new AnalogScaler(minInputValue: -100, maxInputValue: 10, minOutputValue: 0, maxOutputValue: 100);
+            AnalogScaler gainScaler = new AnalogScaler(outMin: -100, outMax: 10, inMin: 0, inMax: 100);
 
             this.Set($"input.{input}.output.{output}.gain", gainScaler.GetScale(value), ramp);
         }
@@ -198,7 +198,7 @@ namespace WelteMex.Component
 
         public void SetOutputGainPercentage(int output, int value, int ramp)
         {
-            AnalogScaler gainScaler = new AnalogScaler(minInputValue: -100, maxInputValue: 10, minOutputValue: 0, maxOutputValue: 100);
+            AnalogScaler gainScaler = new AnalogScaler(outMin: -100, outMax: 10, inMin: 0, inMax: 100);
 
             this.Set($"output.{output}.gain", gainScaler.GetScale( value), (double)ramp);
         }

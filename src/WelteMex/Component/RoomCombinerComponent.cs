@@ -243,7 +243,7 @@ namespace WelteMex.Component
         public int GetOutputGainStatusScale(int output)
         {
 
-            AnalogScaler gainScaler = new AnalogScaler(minInputValue: 0, maxInputValue: 100, minOutputValue: -100, maxOutputValue: 10);
+            AnalogScaler gainScaler = new AnalogScaler(outMin: 0, outMax: 100, inMin: -100, inMax: 10);
 
             return gainScaler.GetScale(Convert.ToInt32(this.Controls[$"output.{output}.gain"]));
         }
@@ -508,7 +508,7 @@ namespace WelteMex.Component
 
         public void SetOutputGainPercentage(int output, int percent, double ramp)
         {
-            AnalogScaler gainScaler = new AnalogScaler(minInputValue: -100, maxInputValue: 10, minOutputValue: 0, maxOutputValue: 100);
+            AnalogScaler gainScaler = new AnalogScaler(outMin: -100, outMax: 10, inMin: 0, inMax: 100);
 
             int value = 0;
 
