@@ -184,8 +184,8 @@ namespace WelteMex.Component
         }
 
         /// <summary>
-        /// Seeds an unknown control with 0, so the first reply for it is treated as an existing
-        /// value rather than a new one.
+        /// Seeds an unknown control with 0 in both maps, so the first reply for it is treated as an
+        /// existing value rather than a new one.
         /// </summary>
         internal void Get(string controlName)
         {
@@ -193,6 +193,7 @@ namespace WelteMex.Component
             if (!this.Controls.ContainsKey(controlName))
             {
                 this.Controls.Add(controlName, 0);
+                this.ControlsStrings.TryAdd(controlName, "0");
             }
 
             TcpConnection.SendData(id, this.Process,
@@ -413,10 +414,8 @@ namespace WelteMex.Component
                 return;
             }
 
-            // The comparison uses the raw reply string, but the cache stores "True"/"False". After
-            // the first change the two never match, so every later reply counts as a change and
-            // raises the event.
-            if (this.ControlsStrings[controlName] == strValue)
+            // The cache stores "True"/"False", so the reply is compared in that form.
+            if (this.ControlsStrings[controlName] == (strValue == "enabled").ToString())
                 return;
 
             this.Controls[controlName] = value;
@@ -511,9 +510,8 @@ namespace WelteMex.Component
             else
             {
                 this.Controls.Add(controlName, value);
-                // Add throws if the name is already in ControlsStrings but not in Controls, for
-                // example a name added only by the string Set.
-                this.ControlsStrings.Add(controlName, strValue);
+                // A name added only by the string Set is already in ControlsStrings.
+                this.ControlsStrings[controlName] = strValue;
             }
 
 
