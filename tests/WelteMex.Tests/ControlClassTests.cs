@@ -124,7 +124,7 @@ public class ControlClassTests
         await Wait.ForChange(h => RoomCombinerControls.DataChanged += h, h => RoomCombinerControls.DataChanged -= h,
             Is("Room Combiner", "output.2.gain", -9), async () =>
             {
-                RoomCombinerControls.SubscribeToChanges(room, 2, "output");
+                RoomCombinerControls.SubscribeToChanges(room, 2, "Output");
                 await RoomCombinerControls.SetOutputGain(room, 2, -9, 0);
             });
     }

@@ -267,21 +267,19 @@ public static class RoomCombinerControls
         }
         var controls = new List<ChangeGroupControlsName>();
         // Only outputs have a combined state, so inputs subscribe to just gain and mute. The type
-        // is compared case-insensitively here, but it is inserted into the control names as given.
+        // is compared case-insensitively, and goes into the control names in lower case.
         if (type.ToLower() == "output")
             controls.Add(new ChangeGroupControlsName
             {
                 Name = $"output.{number}.combined"
             });
-        // The type is used verbatim in the name, so "Output" would give "Output.1.gain", which
-        // does not match the lowercase names used by the setters.
         controls.Add(new ChangeGroupControlsName
         {
-            Name = $"{type}.{number}.gain"
+            Name = $"{type.ToLower()}.{number}.gain"
         });
         controls.Add(new ChangeGroupControlsName
         {
-            Name = $"{type}.{number}.mute"
+            Name = $"{type.ToLower()}.{number}.mute"
         });
         ChangeGroup.AddComponentGroup(ComponentNames[componentName.ToLower()], controls);
         // Auto polling is restarted at 2 seconds for every subscription.
