@@ -142,6 +142,7 @@ public class ControlClassTests
             var released = await trigger("snapshots", double.Parse(control[^1..]));
             Assert.Equal((control, 0.0), (released.ControlName, released.Value));
             await Wait.Until(() => _fixture.Core.RequestCount("Component.Set") == sets + 2, "press and release");
+            Assert.Equal(0, _fixture.Core.Design.Components.Single(c => c.Name == "Snapshots").Controls.Single(c => c.Name == control).Value);
         }
 
         await SnapshotControls.SetRampTime("snapshots", 5);

@@ -96,10 +96,10 @@ public static class SnapshotControls
         // Keys must be lower case, because the lookup lowercases the name. A name with no entry
         // passes through unchanged.
         if (ComponentNames.ContainsKey(componentName.ToLower())) componentName = ComponentNames[componentName.ToLower()];
-        // The press (true) is started without being awaited. The returned task covers only the
-        // release (false), and the two run on separate tasks.
-        _ = Task.Run(async () => await comO.SetResponse(componentName, $"load.{number}", true));
-        return Task.Run(async () => await comO.SetResponse(componentName, $"load.{number}", false));
+        // The release (false) goes out once the press (true) is answered. The returned task covers
+        // both and gives the release's result.
+        var press = Task.Run(async () => await comO.SetResponse(componentName, $"load.{number}", true));
+        return Task.Run(async () => { await press; return await comO.SetResponse(componentName, $"load.{number}", false); });
     }
     /// <summary>
     /// Trigger a snapshot save on the component
@@ -121,8 +121,8 @@ public static class SnapshotControls
         var comO = new CommunicationObject(Core);
         if (ComponentNames.ContainsKey(componentName.ToLower())) componentName = ComponentNames[componentName.ToLower()];
         // Same press and release pattern as load. Only the release result is returned.
-        _ = Task.Run(async () => await comO.SetResponse(componentName, $"save.{number}", true));
-        return Task.Run(async () => await comO.SetResponse(componentName, $"save.{number}", false));
+        var press = Task.Run(async () => await comO.SetResponse(componentName, $"save.{number}", true));
+        return Task.Run(async () => { await press; return await comO.SetResponse(componentName, $"save.{number}", false); });
     }
     /// <summary>
     /// Trigger a last snapshot recall from the component
@@ -144,8 +144,8 @@ public static class SnapshotControls
         var comO = new CommunicationObject(Core);
         if (ComponentNames.ContainsKey(componentName.ToLower())) componentName = ComponentNames[componentName.ToLower()];
         // The number is placed in the control name as given, for example 1 becomes "last.1".
-        _ = Task.Run(async () => await comO.SetResponse(componentName, $"last.{number}", true));
-        return Task.Run(async () => await comO.SetResponse(componentName, $"last.{number}", false));
+        var press = Task.Run(async () => await comO.SetResponse(componentName, $"last.{number}", true));
+        return Task.Run(async () => { await press; return await comO.SetResponse(componentName, $"last.{number}", false); });
     }
     
     /// <summary>
@@ -169,8 +169,8 @@ public static class SnapshotControls
         var comO = new CommunicationObject(Core);
         if (ComponentNames.ContainsKey(componentName.ToLower())) componentName = ComponentNames[componentName.ToLower()];
         // Same press and release pattern. Only the release result is returned to the caller.
-        _ = Task.Run(async () => await comO.SetResponse(componentName, $"match.{number}", true));
-        return Task.Run(async () => await comO.SetResponse(componentName, $"match.{number}", false));
+        var press = Task.Run(async () => await comO.SetResponse(componentName, $"match.{number}", true));
+        return Task.Run(async () => { await press; return await comO.SetResponse(componentName, $"match.{number}", false); });
     }
 
     /// <summary>
