@@ -24,6 +24,8 @@ public class HelperTests
         Assert.Equal("Control.Get", (string)request["method"]);
         Assert.Equal(id, (string)request["id"]);
         Assert.Equal("PageText", (string)request["params"]![0]);
+        var older = JObject.Parse(BriveMex.JRPC.JrpcHelpers.GetRequestString(id, "Control.Get", new[] { "PageText" }));
+        Assert.Equal("PageText", (string)older["params"]?[0]);
     }
 
     [Fact]

@@ -15,7 +15,7 @@ namespace BriveMex.JRPC
         }
 
         /// <summary>
-        /// Params go under the key parameters, converted to a JSON token first.
+        /// Params go under the key params, converted to a JSON token first.
         /// </summary>
         public static string GetRequestString(string id, string method, object parameters)
         {
@@ -24,7 +24,7 @@ namespace BriveMex.JRPC
                 jsonrpc = "2.0",
                 method = method,
                 id = id,
-                parameters = JToken.FromObject(parameters)
+                @params = JToken.FromObject(parameters)
             };
 
             return JsonConvert.SerializeObject(orderVar);
