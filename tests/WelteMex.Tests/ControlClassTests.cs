@@ -1,5 +1,6 @@
 using Serilog.Events;
 using WelteMex.Component;
+using WelteMex.Connection;
 using WelteMex.Events;
 
 namespace WelteMex.Tests;
@@ -263,6 +264,9 @@ public class ControlClassTests
         Assert.Equal(1, (await NamedControls.Get("PageLevel")).Value);
         await NamedControls.SetString("PageText", "Hello");
         Assert.Equal("Hello", (await NamedControls.Get("PageText")).StringValue);
+        // Either get reads its reply in the shape of the request it sent.
+        Assert.Equal("Hello", (await new CommunicationObject(_fixture.Cached).GetResponse("", "PageText")).StringValue);
+        Assert.Equal("gain", (await new CommunicationObject(_fixture.Cached).GetControlResponse("Main Gain", "gain")).ControlName);
 
         var change = await Wait.ForChange(h => NamedControls.DataChanged += h, h => NamedControls.DataChanged -= h,
             c => c.Name == "PageText" && c.String == "Goodbye", async () =>

@@ -42,6 +42,8 @@ internal class CommunicationObject : IDisposable
     /// </summary>
     public async Task<ControlResponse> GetResponse(string componentName, string controlName)
     {
+        // A Control.Get reply is a list, which GetControlResponse reads.
+        if (string.IsNullOrEmpty(componentName)) return await GetControlResponse(componentName, controlName);
         // Timestamp is taken before sending, so the 30 second budget includes the time spent in
         // the send.
         CommandIssuedTime = DateTime.Now;
@@ -59,8 +61,7 @@ internal class CommunicationObject : IDisposable
                 throw new TimeoutException("Timed out waiting for response (30 Seconds)");
         }
 
-        // Parsed as a component result; a Control.Get reply has a list shape instead, so this only
-        // matches replies to Component.Get.
+        // Parsed as a component result, the shape of a reply to Component.Get.
         var res = JsonConvert.DeserializeObject<JrpcControlResponse<JrpcComponentResult>>(Response);
         if (res.Error != null) throw new InvalidOperationException($"Server Error Code {res.Error.Code} {res.Error.Message}");
         // Only the first control in the reply is used; an empty list makes First throw
@@ -83,6 +84,8 @@ internal class CommunicationObject : IDisposable
     /// </summary>
     public async Task<ControlResponse> GetControlResponse(string componentName, string controlName)
     {
+        // A Component.Get reply is an object, which GetResponse reads.
+        if (!string.IsNullOrEmpty(componentName)) return await GetResponse(componentName, controlName);
         CommandIssuedTime = DateTime.Now;
         if (!string.IsNullOrEmpty(componentName))
             await Get(componentName, controlName);
