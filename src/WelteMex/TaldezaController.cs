@@ -192,6 +192,7 @@ namespace WelteMex
         {
 	        try
 	        {
+		        RetryGenerate?.Dispose();
 		        foreach (var connection in ActiveConnections)
 		        {
 			        connection.Dispose();
@@ -227,18 +228,19 @@ namespace WelteMex
 
         private void Connection_ConnectionEvent(object sender, GenericEventArgs e)
         {
-            // Connected reflects only the latest event, from whichever connection raised it. A
-            // nonzero DValue means connected.
-            Connected = Convert.ToBoolean(e.DValue);
-            if (Connected)
+            // Connected stays true while any core is connected; a nonzero DValue means the
+            // connection that raised the event connected.
+            Connected = Convert.ToBoolean(e.DValue) || GetConnectedCores() > 0;
+            if (Convert.ToBoolean(e.DValue))
             {
                 ConnectionRestored.Invoke(this, EventArgs.Empty);   
             }
-            else
+            else if (!Connected)
             {
-                // Resetting both flags makes the next EngineStatus count as a fresh connection: it
-                // is logged again and DesignCodeReceived is raised.
-                GenerateControls = false;
+                // Resetting the flags makes the next EngineStatus count as a fresh connection: it
+                // is logged again and DesignCodeReceived is raised, which loads the components if
+                // they are not in yet.
+                if (ComponentsResponseCalled) GenerateControls = false;
                 ConnectionLost?.Invoke(this,null);
                 PrintedConnectionStatusMessage = false;
 
@@ -319,7 +321,9 @@ namespace WelteMex
             try
             {
                 // The timer first fires after 10 * 60 * 1000 = 600000 ms (ten minutes), then every
-                // 900 ms, resending the request until a response disposes it.
+                // 900 ms, resending the request until a response disposes it. A timer left from an
+                // earlier try is disposed first.
+                RetryGenerate?.Dispose();
                 RetryGenerate = new Timer(SendGenerateCommand, null, 10 * 60 * 1000, 900);
                 // The cache file is named from the design, e.g. DesignCode "abc" gives
                 // ComponentsFileLocation + "/Components-abc.json".
@@ -364,6 +368,7 @@ namespace WelteMex
                 if (ComponentsResponseCalled)
                 {
                     _log.Information("Already working on data... Ignoring");
+                    RetryGenerate.Dispose();
                     return;
                 }
 

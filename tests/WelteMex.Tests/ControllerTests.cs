@@ -1,7 +1,10 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
+using StandIn;
 using WelteMex.ChangeGroup;
 using WelteMex.Component;
 using WelteMex.Connection;
@@ -82,6 +85,22 @@ public class ControllerTests
         Assert.All(replies, reply => Assert.Equal(id, (string)JObject.Parse(reply)["id"]));
         Assert.Equal(first + 1, _fixture.Core.RequestCount("StatusGet"));
         Assert.Equal(second + 1, _fixture.Second.RequestCount("StatusGet"));
+
+        // One core going away leaves the controller connected through the other.
+        var lost = 0;
+        controller.ConnectionLost += (sender, e) => Interlocked.Increment(ref lost);
+        _fixture.Second.Stop();
+        try
+        {
+            await Wait.Until(() => controller.GetConnectedCores() == 1, "one core left");
+            await Task.Delay(200);
+            Assert.True(controller.Connected);
+            Assert.Equal(0, lost);
+        }
+        finally
+        {
+            _fixture.Second.Start();
+        }
     }
 
     [Fact]
@@ -189,6 +208,36 @@ public class ControllerTests
             controller.ConnectionLost -= onLost;
             controller.ConnectionRestored -= onRestored;
             if (stopped) _fixture.Core.Start();
+        }
+    }
+
+    [Fact]
+    public async Task A_connection_lost_before_the_first_EngineStatus_still_generates_once_it_is_back()
+    {
+        var listener = new TcpListener(IPAddress.Parse("127.0.0.4"), StandInCore.Port);
+        listener.Start();
+        using var core = new StandInCore("127.0.0.4");
+        using var controller = new TaldezaController("127.0.0.4") { ComponentsFileLocation = Directory.CreateTempSubdirectory("weltemex-late").FullName };
+        Wait.SetReconnectDelay(controller, TimeSpan.FromMilliseconds(200));
+        var (lost, generated) = (new TaskCompletionSource(), new TaskCompletionSource());
+        controller.ConnectionLost += (sender, e) => lost.TrySetResult();
+        controller.ComponentsGenerated += (sender, e) => generated.TrySetResult();
+        var namedControlsCore = NamedControls.Core;
+        try
+        {
+            await controller.ConnectAndGenerateControls();
+            // The first connection closes before any EngineStatus; then the core is there.
+            (await listener.AcceptTcpClientAsync()).Dispose();
+            listener.Stop();
+            await lost.Task.WaitAsync(Wait.Bound);
+            core.Start();
+
+            await generated.Task.WaitAsync(Wait.Bound);
+        }
+        finally
+        {
+            listener.Stop();
+            NamedControls.Core = namedControlsCore;
         }
     }
 
