@@ -151,6 +151,7 @@ internal class TcpConnections : Interfaces.ICommunication
 
     public Task Disconnect()
     {
+        _reconnectLoop?.Cancel();
         return Client.DisconnectAsync();
     }
     public async Task DisconnectAsync()
@@ -202,7 +203,7 @@ internal class TcpConnections : Interfaces.ICommunication
 
             _logger.Debug("Sending Data {Data} with Commands length of {CommandsLength}", data, Commands.Count);
 
-            SendData(Encoding.ASCII.GetBytes(data)); // Send the data
+            return SendData(Encoding.ASCII.GetBytes(data)); // Send the data
         }
         catch (Exception e)
         {
@@ -219,11 +220,11 @@ internal class TcpConnections : Interfaces.ICommunication
         Client.Dispose();
     }
 
-    private void SendData(byte[] data)
+    private async Task SendData(byte[] data)
     {
         try
         {
-            Task.Run(async () => await Client.SendAsync(data));
+            await Client.SendAsync(data);
         }
         catch (Exception e)
         {
@@ -236,6 +237,10 @@ internal class TcpConnections : Interfaces.ICommunication
         _logger.Error(args.Exception, "Error Connecting to Client, recreating client");
         NoOpTimer?.Stop();
         IsActive = Connected = false;
+        Client.MessageEvent -= ClientOnReceivedData;
+        Client.ConnectionEvent -= ClientOnConnected;
+        Client.ErrorEvent -= ClientOnConnectionError;
+        Client.Dispose();
         CreateClient();
         ConnectionEvent(this, new GenericEventArgs(0, 0, string.Empty, 0, 0));
     }
