@@ -47,10 +47,7 @@ internal class CommunicationObject : IDisposable
         // Timestamp is taken before sending, so the 30 second budget includes the time spent in
         // the send.
         CommandIssuedTime = DateTime.Now;
-        if (!string.IsNullOrEmpty(componentName))
-            await Get(componentName, controlName);
-        else
-            await GetControl(controlName);
+        await Get(componentName, controlName);
 
         while (!_workerFinished)
         {
@@ -87,10 +84,7 @@ internal class CommunicationObject : IDisposable
         // A Component.Get reply is an object, which GetResponse reads.
         if (!string.IsNullOrEmpty(componentName)) return await GetResponse(componentName, controlName);
         CommandIssuedTime = DateTime.Now;
-        if (!string.IsNullOrEmpty(componentName))
-            await Get(componentName, controlName);
-        else
-            await GetControl(controlName);
+        await GetControl(controlName);
 
         while (!_workerFinished)
         {
