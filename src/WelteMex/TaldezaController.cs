@@ -228,9 +228,9 @@ namespace WelteMex
 
         private void Connection_ConnectionEvent(object sender, GenericEventArgs e)
         {
-            // Connected stays true while any core is connected; a nonzero DValue means the
-            // connection that raised the event connected.
-            Connected = Convert.ToBoolean(e.DValue) || GetConnectedCores() > 0;
+            // Connected stays true while any core is connected; the connection that raised the
+            // event has set its own state first. A nonzero DValue means that connection connected.
+            Connected = GetConnectedCores() > 0;
             if (Convert.ToBoolean(e.DValue))
             {
                 ConnectionRestored.Invoke(this, EventArgs.Empty);   
