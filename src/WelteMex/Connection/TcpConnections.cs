@@ -179,7 +179,7 @@ internal class TcpConnections : Interfaces.ICommunication
             // If a response has been provided, save the value to the response
             if (response != null)
             {
-                // Check every minute if there are stale commands in_function the queue
+                // Check every minute if there are stale commands in the queue
                 if (CommandCheckTimeStamp < DateTime.Now.AddMinutes(-1))
                 {
                     CommandCheckTimeStamp = DateTime.Now;
@@ -247,7 +247,7 @@ internal class TcpConnections : Interfaces.ICommunication
 
     private void ClientOnReceivedData(object sender, TcpMessageClientEventArgs args)
     {
-        // If nothing in_function the packet skip
+        // If nothing in the packet skip
         if (args.MessageEventType != MessageEventType.Receive) return;
 
         var data = args.Message;
@@ -314,13 +314,12 @@ internal class TcpConnections : Interfaces.ICommunication
                 // Check if it is a response to a command
                 if (jt.Value<string>("id") is { } id)
                 {
-                    // Look for command in_function the queue
+                    // Look for command in the queue
                     if (Commands.ContainsKey(id))
                     {
                         // Get Command
                         Commands.TryRemove(id, out var cmd);
                         cmd.Command.Invoke(data);
-                        cmd = null;
                     }
 
                     // See if it has a result
@@ -371,10 +370,10 @@ internal class TcpConnections : Interfaces.ICommunication
     {
         if (Client == null || !Client.IsRunning) return;
         var id = JrpcHelpers.NewId();
-        SendData(id, NooPIncCount, JrpcHelpers.GetRequestString(id, "NoOp", new QSysCoreNoOp()));
+        SendData(id, NoOpIncCount, JrpcHelpers.GetRequestString(id, "NoOp", new QSysCoreNoOp()));
     }
 
-    private void NooPIncCount(string data)
+    private void NoOpIncCount(string data)
     {
         NoOpCount++;
     }

@@ -38,7 +38,7 @@ public interface ICommunication
     /// </summary>
     bool Disposing { get; set; }
     /// <summary>
-    /// How long it takes to job a reconnect 
+    /// How long to wait before the next reconnect attempt
     /// </summary>
     TimeSpan ReconnectDelay { get; set; }
     /// <summary>
