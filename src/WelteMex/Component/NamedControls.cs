@@ -38,11 +38,7 @@ namespace WelteMex.Component
 
         private static ChangeGroupControl ChangeGroup { get; set; }
 
-        /// <summary>
-        /// This logger takes its context from GainControls, so entries written here are tagged with
-        /// that type rather than NamedControls.
-        /// </summary>
-        private static readonly ILogger Logger = Log.ForContext(typeof(GainControls));
+        private static readonly ILogger Logger = Log.ForContext(typeof(NamedControls));
 
 
         
@@ -52,8 +48,8 @@ namespace WelteMex.Component
 
         /// <summary>
         /// The null checks never trigger, because the property initializer has already created the
-        /// dictionary before this body runs. Each helper class owns a separate change group, so its
-        /// handler only sees changes from its own subscriptions.
+        /// dictionary before this body runs. The change group is the one all the control classes share,
+        /// so its handler also sees changes from their subscriptions.
         /// </summary>
         static NamedControls()
         {

@@ -13,10 +13,7 @@ namespace WelteMex.Component
         #region Properties
 
         internal static TaldezaController Core { get; set; }
-        /// <summary>
-        /// The log context is CustomMuteControls, so relay errors are tagged with that type.
-        /// </summary>
-        static readonly ILogger _logger = Log.ForContext(typeof(CustomMuteControls));
+        static readonly ILogger _logger = Log.ForContext(typeof(RelayControls));
         public static Dictionary<string, string> ComponentNames { get; private set; } = new();
 
         private static ChangeGroupControl ChangeGroup { get; set; }
