@@ -53,7 +53,7 @@ public static class CustomMuteControls
         }
 
         // The control name is built from the output number, so output 3 addresses "mute.3".
-        return Task.Run(async () => await com!.SetResponse( componentName, $"mute.{output}", value));
+        return Task.Run(async () => await com.SetResponse( componentName, $"mute.{output}", value));
     }
     /// <summary>
     /// Gets a Mute you can check if the method returned without an error to see if it set correctly
@@ -83,12 +83,12 @@ public static class CustomMuteControls
                 componentName);
             return;
         }
-        List<ChangeGroupControlsName> p = new()
+        List<ChangeGroupControlsName> controls = new()
         {
             new ChangeGroupControlsName(){Name = $"mute.{output}"}
         };
         
-        ChangeGroup.AddComponentGroup(ComponentNames[componentName.ToLower()], p);
+        ChangeGroup.AddComponentGroup(ComponentNames[componentName.ToLower()], controls);
         // Polling is restarted on each subscription with the same interval, 2.
         ChangeGroup.AutoPoll(2);
     }

@@ -35,7 +35,7 @@ public static class CustomToggleControls
     {
         // The output number is formatted from a double, so 1 gives "toggle.1", while 1.5 gives
         // "toggle.1.5".
-        string myString = "toggle." + output;
+        string controlName = "toggle." + output;
         Connection.CommunicationObject com = new Connection.CommunicationObject(Core);
         // Lookup uses the lowercased name, so map keys must be stored lowercase; an unmapped name
         // is sent to the core unchanged.
@@ -44,19 +44,19 @@ public static class CustomToggleControls
             componentName = ComponentNames[componentName.ToLower()];
         }
             
-        return Task.Run(async () => await com.SetResponse(componentName, myString, value));
+        return Task.Run(async () => await com.SetResponse(componentName, controlName, value));
     }
         
     public static Task<ControlResponse> GetState(string componentName, double output)
     {
-        string myString = "toggle." + output;
+        string controlName = "toggle." + output;
         Connection.CommunicationObject com = new Connection.CommunicationObject(Core);
         if (ComponentNames.ContainsKey(componentName.ToLower()))
         {
             componentName = ComponentNames[componentName.ToLower()];
         }
             
-        return Task.Run(async () => await com!.GetResponse(componentName, myString));
+        return Task.Run(async () => await com.GetResponse(componentName, controlName));
     }
 
     public static void SubscribeToChanges(string componentName, double output)

@@ -35,7 +35,7 @@ public static class CustomTriggerControls
     {
         // The output number is formatted from a double, so 2 gives "trigger.2", while 2.5 gives
         // "trigger.2.5".
-        string myString = "trigger." + output;
+        string controlName = "trigger." + output;
         Connection.CommunicationObject com = new Connection.CommunicationObject(Core);
         // Lookup uses the lowercased name, so map keys must be stored lowercase; an unmapped name
         // is sent to the core unchanged.
@@ -44,19 +44,19 @@ public static class CustomTriggerControls
             componentName = ComponentNames[componentName.ToLower()];
         }
             
-        return Task.Run(async () => await com.SetResponse(componentName, myString, value));
+        return Task.Run(async () => await com.SetResponse(componentName, controlName, value));
     }
         
     public static Task<ControlResponse> GetState(string componentName, double output)
     {
-        string myString = "trigger." + output;
+        string controlName = "trigger." + output;
         Connection.CommunicationObject com = new Connection.CommunicationObject(Core);
         if (ComponentNames.ContainsKey(componentName.ToLower()))
         {
             componentName = ComponentNames[componentName.ToLower()];
         }
             
-        return Task.Run(async () => await com!.GetResponse(componentName, myString));
+        return Task.Run(async () => await com.GetResponse(componentName, controlName));
     }
 
     public static  void SubscribeToChanges(string componentName, double output)

@@ -49,7 +49,7 @@ public static class GainControls
         }
             
         // Value and ramp are passed through as given, with no clamping against MinMaxGains.
-        return Task.Run(async () => await com!.SetResponse(componentName, "gain", value, ramp));
+        return Task.Run(async () => await com.SetResponse(componentName, "gain", value, ramp));
     }
     
     public static Task<ControlResponse> SetGainPercent(string componentName, float percent, double ramp, int output, bool fader = true)
@@ -62,7 +62,7 @@ public static class GainControls
             
         // The percent is sent to the same "gain" control as SetGain; output and fader do not
         // affect the request.
-        return Task.Run(async () => await com!.SetResponse(componentName, "gain", percent, ramp));
+        return Task.Run(async () => await com.SetResponse(componentName, "gain", percent, ramp));
     }
     
     public static Task<ControlResponse> GetGain(string componentName)
@@ -73,7 +73,7 @@ public static class GainControls
             componentName = ComponentNames[componentName.ToLower()];
         }
             
-        return Task.Run(async () => await com!.GetResponse(componentName, "gain"!));
+        return Task.Run(async () => await com.GetResponse(componentName, "gain"));
     }
         
     public static Task<ControlResponse> SetMute(string componentName, bool value)
@@ -84,7 +84,7 @@ public static class GainControls
             componentName = ComponentNames[componentName.ToLower()];
         }
         
-        return Task.Run(async () => await com!.SetResponse(componentName, "mute", value));
+        return Task.Run(async () => await com.SetResponse(componentName, "mute", value));
     }
         
     public static Task<ControlResponse> GetMute(string componentName)
@@ -95,7 +95,7 @@ public static class GainControls
             componentName = ComponentNames[componentName.ToLower()];
         }
             
-        return Task.Run(async () => await com!.GetResponse(componentName, "mute"));
+        return Task.Run(async () => await com.GetResponse(componentName, "mute"));
     }
 
     public static void SubscribeToChanges(string componentName)

@@ -147,13 +147,12 @@ public static class MediaPlayerControls
 
         var controlsList = new List<ChangeGroupControlsName>();
 
-        // The variable is named gain but holds the "playing" control, the only one this
-        // subscription watches.
-        ChangeGroupControlsName gain = new ChangeGroupControlsName()
+        // "playing" is the only control this subscription watches.
+        ChangeGroupControlsName playing = new ChangeGroupControlsName()
         {
             Name = "playing"
         };
-        controlsList.Add(gain);
+        controlsList.Add(playing);
         
         ChangeGroup.AddComponentGroup(ComponentNames[componentName.ToLower()], controlsList);
 

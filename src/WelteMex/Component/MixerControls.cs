@@ -222,7 +222,7 @@ public static class MixerControls
             componentName = ComponentNames[componentName.ToLower()];
         }
             
-        return Task.Run(async () => await com!.SetResponse(componentName, controlname, value, ramp));
+        return Task.Run(async () => await com.SetResponse(componentName, controlname, value, ramp));
     }
     
     /// <summary>
@@ -236,7 +236,7 @@ public static class MixerControls
             componentName = ComponentNames[componentName.ToLower()];
         }
         
-        return Task.Run(async () => await com!.SetResponse(componentName, controlname, percent, ramp));
+        return Task.Run(async () => await com.SetResponse(componentName, controlname, percent, ramp));
     }
 	    
     private static Task<ControlResponse> GetGain(string componentName, string controlname)
@@ -247,7 +247,7 @@ public static class MixerControls
             componentName = ComponentNames[componentName.ToLower()];
         }
             
-        return Task.Run(async () => await com!.GetResponse(componentName, controlname));
+        return Task.Run(async () => await com.GetResponse(componentName, controlname));
     }
     
     private static Task<ControlResponse> SetGain(string componentName, int number, string type, double value, double ramp)
@@ -258,7 +258,7 @@ public static class MixerControls
             componentName = ComponentNames[componentName.ToLower()];
         }
             
-        return Task.Run(async () => await com!.SetResponse(componentName, $"{type}.{number}.gain", value, ramp));
+        return Task.Run(async () => await com.SetResponse(componentName, $"{type}.{number}.gain", value, ramp));
     }
     
     /// <summary>
@@ -273,7 +273,7 @@ public static class MixerControls
             componentName = ComponentNames[componentName.ToLower()];
         }
         
-        return Task.Run(async () => await com!.SetResponse(componentName, $"{type}.{number}.gain", percent, ramp));
+        return Task.Run(async () => await com.SetResponse(componentName, $"{type}.{number}.gain", percent, ramp));
     }
     
     private static Task<ControlResponse> GetGain(string componentName, int number, string type)
@@ -284,7 +284,7 @@ public static class MixerControls
             componentName = ComponentNames[componentName.ToLower()];
         }
             
-        return Task.Run(async () => await com!.GetResponse(componentName, $"{type}.{number}.gain"));
+        return Task.Run(async () => await com.GetResponse(componentName, $"{type}.{number}.gain"));
     }
     
     
@@ -301,7 +301,7 @@ public static class MixerControls
             componentName = ComponentNames[componentName.ToLower()];
         }
         
-        return Task.Run(async () => await com!.SetResponse(componentName, $"{type}.{number}.mute", state));
+        return Task.Run(async () => await com.SetResponse(componentName, $"{type}.{number}.mute", state));
     }
     
     private static Task<ControlResponse> GetMute(string componentName, int number, string type)
@@ -312,6 +312,6 @@ public static class MixerControls
             componentName = ComponentNames[componentName.ToLower()];
         }
         
-        return Task.Run(async () => await com!.GetResponse(componentName, $"{type}.{number}.mute"));
+        return Task.Run(async () => await com.GetResponse(componentName, $"{type}.{number}.mute"));
     }
 }

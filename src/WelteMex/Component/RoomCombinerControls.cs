@@ -41,8 +41,8 @@ public static class RoomCombinerControls
     #region Methods
 
     /// <summary>
-    /// Creates a change group used only by this class and forwards its responses through
-    /// DataChanged.
+    /// Takes the change group that all the control classes share and forwards its responses
+    /// through DataChanged.
     /// </summary>
     static RoomCombinerControls()
     {
@@ -338,10 +338,10 @@ public static class RoomCombinerControls
     {
         // Maps the alias, then reads "{type}.{number}.gain", so the type must be lowercase "input"
         // or "output" to match the processor's naming.
-        var comO = new CommunicationObject(Core);
+        var com = new CommunicationObject(Core);
         if (ComponentNames.ContainsKey(componentName.ToLower()))
             componentName = ComponentNames[componentName.ToLower()];
-        return Task.Run(async () => await comO.GetResponse(componentName, $"{type}.{number}.gain"));
+        return Task.Run(async () => await com.GetResponse(componentName, $"{type}.{number}.gain"));
     }
     /// <summary>
     /// Function Used to set the mute state for the named component input or outputs

@@ -93,9 +93,9 @@ public static class RouterControls
     /// <returns></returns>
     public static Task<ControlResponse> GetRoute(string componentName, double output)
     {
-        var comO = new CommunicationObject(Core);
+        var com = new CommunicationObject(Core);
         if (ComponentNames.ContainsKey(componentName.ToLower())) componentName = ComponentNames[componentName.ToLower()];
-        return Task.Run(async () => await comO.GetResponse(componentName, $"select.{output}"));
+        return Task.Run(async () => await com.GetResponse(componentName, $"select.{output}"));
     }
 
     /// <summary>
@@ -158,10 +158,10 @@ public static class RouterControls
         }
 
         var ctrls = new List<ChangeGroupControlsName>();
-        var nm1 = new ChangeGroupControlsName { Name = $"select.{output}" };
-        var nm2 = new ChangeGroupControlsName { Name = $"mute.{output}" };
-        ctrls.Add(nm1);
-        ctrls.Add(nm2);
+        var select = new ChangeGroupControlsName { Name = $"select.{output}" };
+        var mute = new ChangeGroupControlsName { Name = $"mute.{output}" };
+        ctrls.Add(select);
+        ctrls.Add(mute);
         // The returned task is not awaited, so this method returns before the request has been
         // sent to the core.
         ChangeGroup.AddComponentGroup(ComponentNames[componentName.ToLower()], ctrls);

@@ -66,8 +66,8 @@ public static class SnapshotControls
         }
 
         var ctrls = new List<ChangeGroupControlsName>();
-        var nm1 = new ChangeGroupControlsName { Name = $"load.{number}" };
-        ctrls.Add(nm1);
+        var load = new ChangeGroupControlsName { Name = $"load.{number}" };
+        ctrls.Add(load);
         // AddComponentGroup is not awaited, so the subscription request may still be pending when
         // this returns.
         ChangeGroup.AddComponentGroup(ComponentNames[componentName.ToLower()], ctrls);
@@ -92,14 +92,14 @@ public static class SnapshotControls
     /// <returns></returns>
     public static Task<ControlResponse> TriggerLoad(string componentName, double number)
     {
-        var comO = new CommunicationObject(Core);
+        var com = new CommunicationObject(Core);
         // Keys must be lower case, because the lookup lowercases the name. A name with no entry
         // passes through unchanged.
         if (ComponentNames.ContainsKey(componentName.ToLower())) componentName = ComponentNames[componentName.ToLower()];
         // The release (false) goes out once the press (true) is answered. The returned task covers
         // both and gives the release's result.
-        var press = Task.Run(async () => await comO.SetResponse(componentName, $"load.{number}", true));
-        return Task.Run(async () => { await press; return await comO.SetResponse(componentName, $"load.{number}", false); });
+        var press = Task.Run(async () => await com.SetResponse(componentName, $"load.{number}", true));
+        return Task.Run(async () => { await press; return await com.SetResponse(componentName, $"load.{number}", false); });
     }
     /// <summary>
     /// Trigger a snapshot save on the component
@@ -118,11 +118,11 @@ public static class SnapshotControls
     /// <returns></returns>
     public static Task<ControlResponse> TriggerSave(string componentName, double number)
     {
-        var comO = new CommunicationObject(Core);
+        var com = new CommunicationObject(Core);
         if (ComponentNames.ContainsKey(componentName.ToLower())) componentName = ComponentNames[componentName.ToLower()];
         // Same press and release pattern as load. Only the release result is returned.
-        var press = Task.Run(async () => await comO.SetResponse(componentName, $"save.{number}", true));
-        return Task.Run(async () => { await press; return await comO.SetResponse(componentName, $"save.{number}", false); });
+        var press = Task.Run(async () => await com.SetResponse(componentName, $"save.{number}", true));
+        return Task.Run(async () => { await press; return await com.SetResponse(componentName, $"save.{number}", false); });
     }
     /// <summary>
     /// Trigger a last snapshot recall from the component
@@ -141,11 +141,11 @@ public static class SnapshotControls
     /// <returns></returns>
     public static Task<ControlResponse> TriggerLast(string componentName, double number)
     {
-        var comO = new CommunicationObject(Core);
+        var com = new CommunicationObject(Core);
         if (ComponentNames.ContainsKey(componentName.ToLower())) componentName = ComponentNames[componentName.ToLower()];
         // The number is placed in the control name as given, for example 1 becomes "last.1".
-        var press = Task.Run(async () => await comO.SetResponse(componentName, $"last.{number}", true));
-        return Task.Run(async () => { await press; return await comO.SetResponse(componentName, $"last.{number}", false); });
+        var press = Task.Run(async () => await com.SetResponse(componentName, $"last.{number}", true));
+        return Task.Run(async () => { await press; return await com.SetResponse(componentName, $"last.{number}", false); });
     }
     
     /// <summary>
@@ -166,11 +166,11 @@ public static class SnapshotControls
     /// <returns></returns>
     public static Task<ControlResponse> TriggerMatch(string componentName, double number)
     {
-        var comO = new CommunicationObject(Core);
+        var com = new CommunicationObject(Core);
         if (ComponentNames.ContainsKey(componentName.ToLower())) componentName = ComponentNames[componentName.ToLower()];
         // Same press and release pattern. Only the release result is returned to the caller.
-        var press = Task.Run(async () => await comO.SetResponse(componentName, $"match.{number}", true));
-        return Task.Run(async () => { await press; return await comO.SetResponse(componentName, $"match.{number}", false); });
+        var press = Task.Run(async () => await com.SetResponse(componentName, $"match.{number}", true));
+        return Task.Run(async () => { await press; return await com.SetResponse(componentName, $"match.{number}", false); });
     }
 
     /// <summary>

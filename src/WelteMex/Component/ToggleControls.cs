@@ -107,8 +107,8 @@ public static class ToggleControls
         }
         
         var ctrls = new List<ChangeGroupControlsName>();
-        var nm1 = new ChangeGroupControlsName{Name = $"toggle.{output}"};
-        ctrls.Add(nm1);
+        var toggle = new ChangeGroupControlsName{Name = $"toggle.{output}"};
+        ctrls.Add(toggle);
         // Not awaited, so the request to the core may still be in flight when this method returns.
         ChangeGroup.AddComponentGroup(ComponentNames[componentName.ToLower()], ctrls);
         // Resets auto polling to 2 seconds each time. Changes arrive through CoreEvent and are
