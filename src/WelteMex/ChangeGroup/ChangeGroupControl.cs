@@ -82,7 +82,7 @@ namespace WelteMex.ChangeGroup
             // already registered on the core.
             await Core.ProxyToCore(this, new SendDataMessage(id, null,
                 JrpcHelpers.GetRequestString(id, "ChangeGroup.AddComponentControl",
-                    new CgInvisibleAcGroup<string,
+                    new CgIdComponent<string,
                         CgControl<string, List<ChangeGroupControlsName>>>(Id,
                         new CgControl<string, List<ChangeGroupControlsName>>(componentName, controls)))));
         }
@@ -103,7 +103,7 @@ namespace WelteMex.ChangeGroup
             var id = JrpcHelpers.NewId();
             await Core.ProxyToCore(this, new SendDataMessage(id, null,
                 JrpcHelpers.GetRequestString(id, "ChangeGroup.AddControl",
-                    new CgInvisibleAc<string, string[]>(Id, new[]{componentName}))));
+                    new CgId<string, string[]>(Id, new[]{componentName}))));
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace WelteMex.ChangeGroup
                     var id = JrpcHelpers.NewId();
                     await Core.ProxyToCore(this, new SendDataMessage(id, null,
                         JrpcHelpers.GetRequestString(id, "ChangeGroup.AddComponentControl",
-                            new CgInvisibleAcGroup<string,
+                            new CgIdComponent<string,
                                 CgControl<string, List<ChangeGroupControlsName>>>(Id,
                                 new CgControl<string, List<ChangeGroupControlsName>>(activeControl.Key, ctrls)))));
                 }
@@ -145,7 +145,7 @@ namespace WelteMex.ChangeGroup
         {
             var id = JrpcHelpers.NewId();
             await Core.ProxyToCore(this, new SendDataMessage(id, null, JrpcHelpers.GetRequestString(id, "ChangeGroup.Remove",
-                new CgInvisibleAcGroup<string, CgControl<string, List<ChangeGroupControlsName>>>(Id,
+                new CgIdComponent<string, CgControl<string, List<ChangeGroupControlsName>>>(Id,
                     new CgControl<string, List<ChangeGroupControlsName>>(componentName, controls)))));
         }
 
@@ -160,7 +160,7 @@ namespace WelteMex.ChangeGroup
             // PollResponse is passed as the reply callback, so a manual poll raises the same
             // events as an auto poll.
             await Core.ProxyToCore(this, new SendDataMessage(id, PollResponse,
-                JrpcHelpers.GetRequestString(id, "ChangeGroup.Poll", new CgInvisibleAc<string>(Id))));
+                JrpcHelpers.GetRequestString(id, "ChangeGroup.Poll", new CgId<string>(Id))));
         }
 
         /// <summary>
@@ -172,7 +172,7 @@ namespace WelteMex.ChangeGroup
             var id = JrpcHelpers.NewId();
             await Core.ProxyToCore(this,
                 new SendDataMessage(id, null,
-                    JrpcHelpers.GetRequestString(id, "ChangeGroup.Destroy", new CgInvisibleAc<string>(Id))));
+                    JrpcHelpers.GetRequestString(id, "ChangeGroup.Destroy", new CgId<string>(Id))));
 
             // The handler is detached only after the destroy request has been awaited.
             Core.CoreEvent -= TcpConnectionOnCoreEvent;
@@ -190,7 +190,7 @@ namespace WelteMex.ChangeGroup
         {
             var id = JrpcHelpers.NewId();
             await Core.ProxyToCore(this, new SendDataMessage(id, null,
-                JrpcHelpers.GetRequestString(id, "ChangeGroup.Invalidate", new CgInvisibleAc<string>(Id))));
+                JrpcHelpers.GetRequestString(id, "ChangeGroup.Invalidate", new CgId<string>(Id))));
         }
 
         /// <summary>
@@ -200,7 +200,7 @@ namespace WelteMex.ChangeGroup
         {
             var id = JrpcHelpers.NewId();
             await Core.ProxyToCore(this, new SendDataMessage(id, null,
-                JrpcHelpers.GetRequestString(id, "ChangeGroup.Clear", new CgInvisibleAc<string>(Id))));
+                JrpcHelpers.GetRequestString(id, "ChangeGroup.Clear", new CgId<string>(Id))));
         }
         
         /// <summary>
@@ -221,7 +221,7 @@ namespace WelteMex.ChangeGroup
             // The rate is in whole seconds and is sent with this group's Id.
             var id = JrpcHelpers.NewId();
             await Core.ProxyToCore(this, new SendDataMessage(id, null,
-                JrpcHelpers.GetRequestString(id, "ChangeGroup.AutoPoll", new CgAcRate<string, int>(Id, seconds))));
+                JrpcHelpers.GetRequestString(id, "ChangeGroup.AutoPoll", new CgIdRate<string, int>(Id, seconds))));
         }
         
         /// <summary>

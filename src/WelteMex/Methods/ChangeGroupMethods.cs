@@ -3,9 +3,9 @@ namespace WelteMex.Methods;
 /// <summary>
 /// Change group params naming a group and one component, serialized as {"Id", "Component"}.
 /// </summary>
-public class CgInvisibleAcGroup<TId, TComponent>
+public class CgIdComponent<TId, TComponent>
 {
-    public CgInvisibleAcGroup(TId id, TComponent component)
+    public CgIdComponent(TId id, TComponent component)
     {
         Id = id;
         Component = component;
@@ -33,9 +33,9 @@ public class CgControl<TName, TControls>
 /// <summary>
 /// Change group params naming only the group, serialized as {"Id"}.
 /// </summary>
-public class CgInvisibleAc<TId>
+public class CgId<TId>
 {
-    public CgInvisibleAc(TId id)
+    public CgId(TId id)
     {
         Id = id;
     }
@@ -46,9 +46,9 @@ public class CgInvisibleAc<TId>
 /// <summary>
 /// Change group params naming the group and named controls, serialized as {"Id", "Controls"}.
 /// </summary>
-public class CgInvisibleAc<TId, TControls>
+public class CgId<TId, TControls>
 {
-    public CgInvisibleAc(TId id, TControls controls)
+    public CgId(TId id, TControls controls)
     {
         Id = id;
         Controls = controls;
@@ -61,9 +61,9 @@ public class CgInvisibleAc<TId, TControls>
 /// <summary>
 /// Auto poll params, serialized as {"Id", "Rate"}.
 /// </summary>
-public class CgAcRate<TId, TRate>
+public class CgIdRate<TId, TRate>
 {
-    public CgAcRate(TId id, TRate rate)
+    public CgIdRate(TId id, TRate rate)
     {
         Id = id;
         Rate = rate;
