@@ -193,14 +193,14 @@ namespace WelteMex.Component
 
         public void SetOutputGain(int output, int value, int ramp)
         {
-            this.Set($"output.{output}.gain", value, (double)ramp);
+            this.Set($"output.{output}.gain", value, ramp);
         }
 
         public void SetOutputGainPercentage(int output, int value, int ramp)
         {
             AnalogScaler gainScaler = new AnalogScaler(outMin: -100, outMax: 10, inMin: 0, inMax: 100);
 
-            this.Set($"output.{output}.gain", gainScaler.GetScale( value), (double)ramp);
+            this.Set($"output.{output}.gain", gainScaler.GetScale( value), ramp);
         }
 
         public void SetOutputMute(int output, bool value)

@@ -301,7 +301,7 @@ namespace WelteMex.Component
         {
             try
             {
-                this.Set($"bgm.input.{input}.gain", level, (double)ramp);
+                this.Set($"bgm.input.{input}.gain", level, ramp);
             }
             catch (Exception e)
             {
@@ -328,7 +328,7 @@ namespace WelteMex.Component
         {
             try
             {
-                this.Set($"input.{input}.gain", level, (double)ramp);
+                this.Set($"input.{input}.gain", level, ramp);
             }
             catch (Exception e)
             {
@@ -444,7 +444,7 @@ namespace WelteMex.Component
         {
             try
             {
-                this.Set($"output.{output}.bgm.gain", level, (double)ramp);
+                this.Set($"output.{output}.bgm.gain", level, ramp);
             }
             catch (Exception e)
             {
@@ -496,7 +496,7 @@ namespace WelteMex.Component
         {
             try
             {
-                this.Set($"output.{output}.gain", level, (double)ramp);
+                this.Set($"output.{output}.gain", level, ramp);
             }
             catch (Exception e)
             {

@@ -97,7 +97,7 @@ namespace WelteMex.Component
                 {
                     Set($"mute.{output}", false);
                     Get($"mute.{output}");
-                    Set($"select.{output}", input, (double)0);
+                    Set($"select.{output}", input, 0);
                     Get($"select.{output}");
                 }
                 else
