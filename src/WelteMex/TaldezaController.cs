@@ -408,8 +408,7 @@ namespace WelteMex
                 NamedControls.Core = this;
                 foreach (var comp in components.result)
                 {
-                    var options = RegexOptions.None;
-                    var regex = new Regex("[ ]{2,}", options);
+                    var regex = new Regex("[ ]{2,}", RegexOptions.None);
                     var sName = regex.Replace(comp.Name, " ");
                     _log.Debug("GenerateComponents looking up component {Name} with Type {Type}", comp.Name, comp.Type);
                     // Types are matched case-insensitively, and unmatched types are ignored.

@@ -19,7 +19,7 @@ namespace BriveMex.JRPC
         /// </summary>
         public static string GetRequestString(string id, string method, object parameters)
         {
-            var orderVar = new
+            var packet = new
             {
                 jsonrpc = "2.0",
                 method = method,
@@ -27,7 +27,7 @@ namespace BriveMex.JRPC
                 @params = JToken.FromObject(parameters)
             };
 
-            return JsonConvert.SerializeObject(orderVar);
+            return JsonConvert.SerializeObject(packet);
         }
     }
 }

@@ -70,8 +70,7 @@ namespace WelteMex.ChangeGroup
             // change what RegenerateChangeGroup resends.
             if (ActiveControls.ContainsKey(componentName))
             {
-                var ctrls = ActiveControls[componentName];
-                ctrls.AddRange(controls);
+                ActiveControls[componentName].AddRange(controls);
             }
             else
             {

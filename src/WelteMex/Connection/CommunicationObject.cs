@@ -63,7 +63,7 @@ internal class CommunicationObject : IDisposable
         if (res.Error != null) throw new InvalidOperationException($"Server Error Code {res.Error.Code} {res.Error.Message}");
         // Only the first control in the reply is used; an empty list makes First throw
         // InvalidOperationException.
-        var co = new ControlResponse
+        return new ControlResponse
         {
             Id = res.Id,
             ComponentName = componentName,
@@ -72,7 +72,6 @@ internal class CommunicationObject : IDisposable
             StringValue = res.Result.Controls.First().StringValue,
             StringsValue = res.Result.Controls.First().Strings,
         };
-        return co;
     }
 
     /// <summary>
@@ -96,7 +95,7 @@ internal class CommunicationObject : IDisposable
         // Result is read as a list; First throws if the server returns no controls.
         var res = JsonConvert.DeserializeObject<JrpcControlResponse<List<JrpcControl>>>(Response);
         if (res.Error != null) throw new InvalidOperationException($"Server Error Code {res.Error.Code} {res.Error.Message}");
-        var co = new ControlResponse
+        return new ControlResponse
         {
             Id = res.Id,
             ComponentName = componentName,
@@ -105,7 +104,6 @@ internal class CommunicationObject : IDisposable
             StringValue = res.Result.First().StringValue,
             StringsValue = res.Result.First().Strings
         };
-        return co;
     }
 
     /// <summary>
@@ -131,7 +129,7 @@ internal class CommunicationObject : IDisposable
         if (res.Error != null) throw new InvalidOperationException($"Server Error Code {res.Error.Code} {res.Error.Message}");
         // The reply carries no value, so the returned value is the one requested, not one read
         // back from the processor.
-        var co = new ControlResponse
+        return new ControlResponse
         {
             Id = res.Id,
             ComponentName = componentName,
@@ -139,7 +137,6 @@ internal class CommunicationObject : IDisposable
             Value = value,
             StringValue = value.ToString(System.Globalization.CultureInfo.InvariantCulture)
         };
-        return co;
     }
 
     /// <summary>
@@ -163,7 +160,7 @@ internal class CommunicationObject : IDisposable
 
         var res = JsonConvert.DeserializeObject<JrpcSetResponse>(Response);
         if (res.Error != null) throw new InvalidOperationException($"Server Error Code {res.Error.Code} {res.Error.Message}");
-        var co = new ControlResponse
+        return new ControlResponse
         {
             Id = res.Id,
             ComponentName = componentName,
@@ -171,7 +168,6 @@ internal class CommunicationObject : IDisposable
             Position = percent,
             StringValue = percent.ToString(System.Globalization.CultureInfo.InvariantCulture)
         };
-        return co;
     }
 
     /// <summary>
@@ -206,7 +202,7 @@ internal class CommunicationObject : IDisposable
         }
 
         if (res.Error != null) throw new InvalidOperationException($"Server Error Code {res.Error.Code} {res.Error.Message}");
-        var co = new ControlResponse
+        return new ControlResponse
         {
             Id = res.Id,
             ComponentName = componentName,
@@ -214,7 +210,6 @@ internal class CommunicationObject : IDisposable
             Value = Convert.ToDouble(state),
             StringValue = state.ToString(System.Globalization.CultureInfo.InvariantCulture)
         };
-        return co;
     }
 
     /// <summary>
@@ -239,7 +234,7 @@ internal class CommunicationObject : IDisposable
         if (res.Error != null) throw new InvalidOperationException($"Server Error Code {res.Error.Code} {res.Error.Message}");
         try
         {
-            var co = new ControlResponse
+            return new ControlResponse
             {
                 Id = res.Id,
                 ComponentName = componentName,
@@ -247,7 +242,6 @@ internal class CommunicationObject : IDisposable
                 Value = 0,
                 StringValue = state
             };
-            return co;
         }
         catch (Exception e)
         {
