@@ -15,7 +15,7 @@ using WelteMex.Models;
 namespace WelteMex.Tests;
 
 /// <summary>
-/// The controller's jobs: connecting, generating, several cores, status, closing, connection
+/// What the controller does: connecting, generating, several cores, status, closing, connection
 /// events and the reply when no core is connected.
 /// </summary>
 [Collection("core")]
