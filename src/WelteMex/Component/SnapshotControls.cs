@@ -98,8 +98,11 @@ public static class SnapshotControls
         if (ComponentNames.ContainsKey(componentName.ToLower())) componentName = ComponentNames[componentName.ToLower()];
         // The release (false) goes out once the press (true) is answered. The returned task covers
         // both and gives the release's result.
-        var press = Task.Run(async () => await com.SetResponse(componentName, $"load.{number}", true));
-        return Task.Run(async () => { await press; return await com.SetResponse(componentName, $"load.{number}", false); });
+        return Task.Run(async () =>
+        {
+            await com.SetResponse(componentName, $"load.{number}", true);
+            return await com.SetResponse(componentName, $"load.{number}", false);
+        });
     }
     /// <summary>
     /// Trigger a snapshot save on the component
@@ -121,8 +124,11 @@ public static class SnapshotControls
         var com = new CommunicationObject(Core);
         if (ComponentNames.ContainsKey(componentName.ToLower())) componentName = ComponentNames[componentName.ToLower()];
         // Same press and release pattern as load. Only the release result is returned.
-        var press = Task.Run(async () => await com.SetResponse(componentName, $"save.{number}", true));
-        return Task.Run(async () => { await press; return await com.SetResponse(componentName, $"save.{number}", false); });
+        return Task.Run(async () =>
+        {
+            await com.SetResponse(componentName, $"save.{number}", true);
+            return await com.SetResponse(componentName, $"save.{number}", false);
+        });
     }
     /// <summary>
     /// Trigger a last snapshot recall from the component
@@ -144,8 +150,11 @@ public static class SnapshotControls
         var com = new CommunicationObject(Core);
         if (ComponentNames.ContainsKey(componentName.ToLower())) componentName = ComponentNames[componentName.ToLower()];
         // The number is placed in the control name as given, for example 1 becomes "last.1".
-        var press = Task.Run(async () => await com.SetResponse(componentName, $"last.{number}", true));
-        return Task.Run(async () => { await press; return await com.SetResponse(componentName, $"last.{number}", false); });
+        return Task.Run(async () =>
+        {
+            await com.SetResponse(componentName, $"last.{number}", true);
+            return await com.SetResponse(componentName, $"last.{number}", false);
+        });
     }
     
     /// <summary>
@@ -169,8 +178,11 @@ public static class SnapshotControls
         var com = new CommunicationObject(Core);
         if (ComponentNames.ContainsKey(componentName.ToLower())) componentName = ComponentNames[componentName.ToLower()];
         // Same press and release pattern. Only the release result is returned to the caller.
-        var press = Task.Run(async () => await com.SetResponse(componentName, $"match.{number}", true));
-        return Task.Run(async () => { await press; return await com.SetResponse(componentName, $"match.{number}", false); });
+        return Task.Run(async () =>
+        {
+            await com.SetResponse(componentName, $"match.{number}", true);
+            return await com.SetResponse(componentName, $"match.{number}", false);
+        });
     }
 
     /// <summary>
